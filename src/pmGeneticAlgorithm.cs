@@ -355,7 +355,7 @@ namespace pmGeneticAlgorithm
         {
             int[] ret = new int[cntVar];
             for (int i = 0; i < cntVar; i++)
-                ret[i] = (int)((p[i] * div[i]) + 1E-7);
+                ret[i] = (int)Math.Round(p[i] * div[i]);
             return ret;
         }
     }

@@ -130,6 +130,22 @@ namespace pmGeneticAlgorithm.Tests
         }
 
         [Fact]
+        public void NegativeValuesAreReadBackAsGiven()
+        {
+            GeneticAlgorithm ga = new GeneticAlgorithm(new[] { 5.0, 5.0 }, new[] { -5.0, -5.0 }, new[] { 0.1, 0.1 }, true, 0.1, 50);
+            ga.SetInitialPop(new[] { new[] { -1.5, 0.3 }, new[] { -2.3, -0.7 } }, new[] { 3.0, 1.0 });
+            ga.SetFitnessForForTwoSolutions(new[] { new[] { -3.1, -4.9 }, new[] { 0.4, -0.2 } }, new[] { 0.5, 2.0 });
+
+            double[][] expected = { new[] { -3.1, -4.9 }, new[] { -2.3, -0.7 }, new[] { 0.4, -0.2 }, new[] { -1.5, 0.3 } };
+            for (int k = 0; k < expected.Length; k++)
+            {
+                Assert.Equal(expected[k][0], ga.KthBestSolution(k)[0], 9);
+                Assert.Equal(expected[k][1], ga.KthBestSolution(k)[1], 9);
+            }
+            Assert.Equal(new[] { 0.5, 1.0, 2.0, 3.0 }, new[] { ga.KthBestFitness(0), ga.KthBestFitness(1), ga.KthBestFitness(2), ga.KthBestFitness(3) });
+        }
+
+        [Fact]
         public void TheRunCountsRoundsAndRoundsSinceTheLastNewBest()
         {
             GeneticAlgorithm ga = new GeneticAlgorithm(Max, Min, Step, true, 0.1, 50);
