@@ -248,6 +248,7 @@ namespace pmGeneticAlgorithm
             if (v1.fitness < Q.Keys[0].fitness || v2.fitness < Q.Keys[0].fitness)
             {
                 this.lastBest = Math.Min(v1.fitness, v2.fitness);
+                this.progress.Add(Q.Keys[0].fitness - this.lastBest);
                 this.lastBestRound = this.totalRounds;
             }
             try

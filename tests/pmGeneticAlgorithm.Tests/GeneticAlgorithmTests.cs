@@ -145,19 +145,23 @@ namespace pmGeneticAlgorithm.Tests
             Assert.Equal(new[] { 0.5, 1.0, 2.0, 3.0 }, new[] { ga.KthBestFitness(0), ga.KthBestFitness(1), ga.KthBestFitness(2), ga.KthBestFitness(3) });
         }
 
-        [Fact]
-        public void TheRunCountsRoundsAndRoundsSinceTheLastNewBest()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void TheRunCountsRoundsRoundsSinceTheLastNewBestAndAverageProgress(bool minimize)
         {
-            GeneticAlgorithm ga = new GeneticAlgorithm(Max, Min, Step, true, 0.1, 50);
-            ga.SetInitialPop(new[] { new[] { 1.0, 1.0 }, new[] { 2.0, 1.0 } }, new[] { 10.0, 20.0 });
+            double sign = minimize ? 1.0 : -1.0;
+            GeneticAlgorithm ga = new GeneticAlgorithm(Max, Min, Step, minimize, 0.1, 50);
+            ga.SetInitialPop(new[] { new[] { 1.0, 1.0 }, new[] { 2.0, 1.0 } }, new[] { 10.0 * sign, 20.0 * sign });
             double[][] rounds = { new[] { 6.0, 30.0 }, new[] { 40.0, 5.0 }, new[] { 50.0, 60.0 } };
 
             foreach (double[] fitness in rounds)
-                ga.SetFitnessForForTwoSolutions(ga.GetNextTwoSolutions(0), fitness);
+                ga.SetFitnessForForTwoSolutions(ga.GetNextTwoSolutions(0), new[] { fitness[0] * sign, fitness[1] * sign });
 
             Assert.Equal(3, ga.TotalRounds);
             Assert.Equal(2, ga.NoProgressInRounds);
-            Assert.Equal(5.0, ga.BestFitness);
+            Assert.Equal(5.0 * sign, ga.BestFitness);
+            Assert.Equal(2.5, ga.AverageProgress, 9);
         }
     }
 }
