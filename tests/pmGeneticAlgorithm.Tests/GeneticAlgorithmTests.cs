@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using pmGeneticAlgorithm;
 using Xunit;
 
 namespace pmGeneticAlgorithm.Tests
