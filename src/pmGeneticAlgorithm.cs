@@ -177,8 +177,8 @@ namespace pmGeneticAlgorithm
 
                 div[i] = Math.Max(div1, div2);
                 div[i] = Math.Max(div[i], div3);
-                this.maxVar[i] = (int)(maxVar[i] * div[i]);
-                this.minVar[i] = (int)(minVar[i] * div[i]);
+                this.maxVar[i] = (int)Math.Round(maxVar[i] * div[i]);
+                this.minVar[i] = (int)Math.Round(minVar[i] * div[i]);
                 this.step[i] = (int)(step[i] * div[i]);
                 int tmp = Math.Max(Math.Abs(this.maxVar[i]), Math.Abs(this.minVar[i]));
                 this.lstCrossPos[i] = (int)(Math.Log(tmp) / Math.Log(2)) + 1;
@@ -203,6 +203,7 @@ namespace pmGeneticAlgorithm
 
         private void CreateOffsprings(int[] dPa, int[] dPb, out int[] dCa, out int[] dCb)
         {
+            int tries = 0;
             do
             {
                 dCa = new int[cntVar];
@@ -229,7 +230,7 @@ namespace pmGeneticAlgorithm
                     }
                 }
             }
-            while (varHash.ContainsKey(dCa) || varHash.ContainsKey(dCb)||CompareArray(dCa,dCb)==0);
+            while ((varHash.ContainsKey(dCa) || varHash.ContainsKey(dCb)||CompareArray(dCa,dCb)==0) && ++tries < 1000000);
 
         }
 
@@ -253,13 +254,13 @@ namespace pmGeneticAlgorithm
             }
             try
             {
-                if (!Q.ContainsKey(v1))
+                if (!varHash.ContainsKey(v1.var))
                 {
                     Q.Add(v1, true);
                     varHash.Add(v1.var, true);
                 }
                 else Console.WriteLine("The key is duplicate.");
-                if (!Q.ContainsKey(v2))
+                if (!varHash.ContainsKey(v2.var))
                 {
                     Q.Add(v2, true);
                     varHash.Add(v2.var, true);

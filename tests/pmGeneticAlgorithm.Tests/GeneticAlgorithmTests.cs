@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace pmGeneticAlgorithm.Tests
@@ -24,6 +25,11 @@ namespace pmGeneticAlgorithm.Tests
             return ga;
         }
 
+        static GeneticAlgorithm OneValue()
+        {
+            return new GeneticAlgorithm(new[] { 2.3 }, new[] { 2.3 }, new[] { 0.01 }, true, 0.1, 50);
+        }
+
         static void AssertInBounds(double[] p)
         {
             Assert.Equal(Max.Length, p.Length);
@@ -44,6 +50,7 @@ namespace pmGeneticAlgorithm.Tests
                 for (int j = 0; j < p.Length; j++)
                     Assert.Equal(Math.Round(p[j] / Step[j]), p[j] / Step[j], 6);
             }
+            Assert.Equal(new[] { 2.3 }, OneValue().CreatePop(1)[0]);
         }
 
         [Fact]
@@ -78,6 +85,10 @@ namespace pmGeneticAlgorithm.Tests
                     Assert.NotEqual(ga.KthBestSolution(k), two[1]);
                 }
             }
+
+            GeneticAlgorithm one = OneValue();
+            one.SetInitialPop(one.CreatePop(1), new[] { 1.0 });
+            Assert.True(Task.Run(() => one.GetNextTwoSolutions(0)).Wait(60000));
         }
 
         [Fact]
@@ -103,6 +114,7 @@ namespace pmGeneticAlgorithm.Tests
             try
             {
                 ga.SetFitnessForForTwoSolutions(two, new[] { -1.0, -0.5 });
+                ga.SetFitnessForForTwoSolutions(two, new[] { 7.0, 8.0 });
             }
             finally
             {
