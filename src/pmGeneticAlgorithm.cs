@@ -189,11 +189,11 @@ namespace pmGeneticAlgorithm
         }
         public double[][] GetNextTwoSolutions(int tmpNotUserd)
         {
-            Variables time1 = Selection();
-            Variables time2 = Selection();
+            Variables parentA = Selection();
+            Variables parentB = Selection();
 
             int[][] ret = new int[2][];
-            CreateOffsprings(time1.var, time2.var, out ret[0], out ret[1]);
+            CreateOffsprings(parentA.var, parentB.var, out ret[0], out ret[1]);
 
             double[][] ret2 = new double[2][];
             ret2[0] = Convert(ret[0]);
